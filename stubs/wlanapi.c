@@ -74,7 +74,7 @@ static int channel(int f)
 static int ies(const Bss *b, uint8_t *p)
 {
     int ch = channel(b->mhz), n = 0;
-    int start = b->mhz < 3000 ? 1 : b->mhz >= 5955 ? 1 : ch >= 149 ? 149 : ch >= 100 ? 100 : 36;
+    int start = b->mhz < 3000 || b->mhz >= 5955 ? 1 : ch >= 149 ? 149 : ch >= 100 ? 100 : 36;
     uint8_t off = 0;
     if (b->width >= 40) off = b->mhz < 3000 ? (ch <= 7 ? 1 : 3) : ((ch - start) / 4 % 2 == 0 ? 1 : 3);
     p[n++] = 61; p[n++] = 22; memset(p + n, 0, 22); p[n] = (uint8_t)ch; p[n + 1] = off | (off ? 4 : 0); n += 22;

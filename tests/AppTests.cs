@@ -22,12 +22,11 @@ namespace MibeBex.Tests
             "bss 10:22:33:44:55:02 -60 2422 40 7 7 on aterm\n" +
             "bss 10:22:33:44:55:03 -80 2462 20 6 1 off FREE\n";
 
-        static string Stub(string text)
+        static void Stub(string text)
         {
             var path = Path.Combine(Path.GetTempPath(), "mibebex-stub.txt");
             File.WriteAllText(path, text);
             Environment.SetEnvironmentVariable("WLAN_STUB", path);
-            return path;
         }
 
         static void Pump(Func<bool> done)
@@ -204,7 +203,7 @@ namespace MibeBex.Tests
             var heads = new[] { "open-error 1062\n", "no-adapter\n", "list-error 87\n" }.Select(s =>
             {
                 using (var app = Open(s)) { app.Close(); return app.head.Text; }
-            });
+            }).ToArray();
             Assert.Equal(new[] { "Windows の Wi-Fi の機能（WLAN AutoConfig）が止まっています", "このパソコンには Wi-Fi がありません", "読めませんでした（エラー 87）" }, heads);
         }
 
@@ -213,8 +212,8 @@ namespace MibeBex.Tests
         {
             var dir = Path.Combine(Path.GetTempPath(), "mibebex-selftest");
             Directory.CreateDirectory(dir); File.Delete(Path.Combine(dir, "wifi.png"));
+            Stub(Home);
             var psi = new ProcessStartInfo("mono", "\"" + typeof(App).Assembly.Location + "\" --selftest \"" + dir + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["WLAN_STUB"] = Stub(Home);
             using (var p = Process.Start(psi))
             {
                 var output = p.StandardOutput.ReadToEnd();
