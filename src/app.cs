@@ -29,6 +29,7 @@ namespace MibeBex {
     Room cur;                                        // 測定中の部屋
     int sortCol = 1; bool sortDesc = true;
     bool busy;
+    Font bold;                                       // つないでいる行の太字（一度だけ作る）
 
     [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr v);   // 文字を最初からくっきり出す
     // 自分のプロセスのメモリ使用量を OS に返す
@@ -157,7 +158,7 @@ namespace MibeBex {
       var mine = r.Mine;
       head.Text = mine == null ? "Wi-Fi につながっていません（周りの Wi-Fi は下に）"
         : "📶 " + Nm(mine.Ssid) + "　" + Logic.BarText(mine.Rssi) + " " + mine.Rssi + " dBm（" + Logic.Grade(mine.Rssi) + "）\r\n" + mine.Band + "・ch " + mine.Channel + (mine.Band == "5GHz" && Logic.W5(mine.Channel) != "" ? "（" + Logic.W5(mine.Channel) + "）" : "") + "・" + mine.Width + "MHz・" + mine.Phy + (r.RxMbps > 0 ? "・つながりの速さ " + r.RxMbps + " Mbps" : "");
-      head.Font = new Font("Yu Gothic UI", mine == null ? 13 : 11.5f, FontStyle.Bold);
+      var hf = head.Font; head.Font = new Font("Yu Gothic UI", mine == null ? 13 : 11.5f, FontStyle.Bold); hf.Dispose();
       advice.Text = string.Join("\r\n", Logic.Advice(mine, r.Nets));
       // The band is chosen only once, when it is still empty: the connected band, or 2.4GHz when
       // not connected or the band is "?". After that it changes only through the band buttons or a
@@ -182,7 +183,7 @@ namespace MibeBex {
       lv.BeginUpdate(); lv.Items.Clear();
       foreach (var n in ns) {
         var it = new ListViewItem(new[] { (n.Connected ? "★ " : "") + Nm(n.Ssid), Logic.BarText(n.Rssi) + " " + n.Rssi, n.Band, n.Channel.ToString(), n.Width.ToString(), n.Phy, n.Auth, n.Bssid }) { Tag = n, UseItemStyleForSubItems = false };
-        if (n.Connected) it.Font = new Font(lv.Font, FontStyle.Bold);
+        if (n.Connected) it.Font = bold ?? (bold = new Font(lv.Font, FontStyle.Bold));
         it.SubItems[1].ForeColor = n.Rssi >= -60 ? Color.FromArgb(30, 115, 55) : n.Rssi >= -70 ? Ink : Color.FromArgb(190, 85, 0);
         if (n.Auth.Contains("危ない") || n.Auth.StartsWith("なし")) it.SubItems[6].ForeColor = Color.FromArgb(190, 40, 40);
         lv.Items.Add(it);
@@ -281,9 +282,10 @@ namespace MibeBex {
       // times out.
       if (cur != null) return;
       if (last == null || last.Mine == null) { status.Text = "⚠ Wi-Fi につながってから測ってください"; return; }
-      // A blank name becomes place plus the next count. After deletions this can repeat an
-      // existing name and so replace that room.
-      var nm = room.Text.Trim(); if (nm == "") nm = "場所" + (roomList.Count + 1);
+      // A blank name becomes place plus the next count, skipping numbers that a room in the list
+      // already has, so it never replaces that room.
+      var nm = room.Text.Trim(); int k = roomList.Count + 1;
+      if (nm == "") { while (roomList.Any(r => r.Name == "場所" + k)) k++; nm = "場所" + k; }
       cur = new Room { Name = nm, At = DateTime.Now, Ssid = last.Mine.Ssid, Band = last.Mine.Band };
       measure.Enabled = false; mt.Start(); MeasureTick();
     }
