@@ -284,8 +284,8 @@ namespace MibeBex {
       if (last == null || last.Mine == null) { status.Text = "⚠ Wi-Fi につながってから測ってください"; return; }
       // A blank name becomes place plus the next count, skipping numbers that a room in the list
       // already has, so it never replaces that room.
-      var nm = room.Text.Trim(); int k = roomList.Count + 1;
-      if (nm == "") { while (roomList.Any(r => r.Name == "場所" + k)) k++; nm = "場所" + k; }
+      var nm = room.Text.Trim();
+      if (nm == "") { int k = roomList.Count + 1; while (roomList.Any(r => r.Name == "場所" + k)) k++; nm = "場所" + k; }
       cur = new Room { Name = nm, At = DateTime.Now, Ssid = last.Mine.Ssid, Band = last.Mine.Band };
       measure.Enabled = false; mt.Start(); MeasureTick();
     }
