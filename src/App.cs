@@ -146,12 +146,12 @@ namespace MibeBex {
 
     void Show(ScanResult r, System.Diagnostics.Stopwatch sw) {
       last = r; LoadMs = sw.ElapsedMilliseconds;
-      // Error 5 is treated as location permission being refused. The denied panel covers the split
-      // view only in that case and is hidden again on any other result.
-      bool noloc = r.Error == 5;
+      // ACCESS_DENIED is treated as location permission being refused. The denied panel covers the
+      // split view only in that case and is hidden again on any other result.
+      bool noloc = r.Error == Wlan.ACCESS_DENIED;
       denied.Visible = noloc; denied.BringToFront();
-      if (r.Error == -1) { head.Text = "このパソコンには Wi-Fi がありません"; advice.Text = "有線 LAN だけのパソコンでは使えません。"; Loaded = true; return; }
-      if (r.Error == 1062) { head.Text = "Windows の Wi-Fi の機能（WLAN AutoConfig）が止まっています"; advice.Text = ""; Loaded = true; return; }
+      if (r.Error == Wlan.NO_ADAPTER) { head.Text = "このパソコンには Wi-Fi がありません"; advice.Text = "有線 LAN だけのパソコンでは使えません。"; Loaded = true; return; }
+      if (r.Error == Wlan.NO_SERVICE) { head.Text = "Windows の Wi-Fi の機能（WLAN AutoConfig）が止まっています"; advice.Text = ""; Loaded = true; return; }
       if (noloc) { head.Text = "位置情報の許可が必要です"; advice.Text = ""; Loaded = true; return; }
       if (r.Error != 0) { head.Text = "読めませんでした（エラー " + r.Error + "）"; Loaded = true; return; }
 
