@@ -210,7 +210,7 @@ namespace MibeBex {
       bool b24 = band == "2.4GHz";
       // The 2.4GHz axis runs from channel -1 to 15 in channel units. Other bands use index
       // positions from -1 to chans.Length, so the listed channels are evenly spaced.
-      double lo = b24 ? -1 : -1, hi = b24 ? 15 : chans.Length;
+      double lo = -1, hi = b24 ? 15 : chans.Length;
       // Maps a channel to its index position, interpolating 4 channel numbers per step. For
       // example, with chans {36,40,44}, channel 42 maps to 1 + 2/4 = 1.5.
       Func<double, double> P = c => { if (b24) return c; int i = 0; while (i + 1 < chans.Length && chans[i + 1] <= c) i++; return i + (c - chans[i]) / 4.0; };
@@ -232,7 +232,7 @@ namespace MibeBex {
       // A rec of 0 means no recommendation, and then no band is highlighted.
       if (rec != 0)
         using (var hl = new SolidBrush(Color.FromArgb(40, 30, 160, 60))) {
-          float hw = band == "2.4GHz" ? 2 : 2;
+          float hw = 2;
           // The highlight spans rec ±2 channels, which is one index step on 5/6GHz. For example,
           // on 2.4GHz with rec 6, it covers channels 4 to 8.
           g.FillRectangle(hl, x(rec - hw), T, x(rec + hw) - x(rec - hw), Hh - T - B);
