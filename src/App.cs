@@ -204,7 +204,7 @@ namespace MibeBex {
     void Draw(object o, PaintEventArgs e) {
       var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.Clear(Color.White);
       if (last == null) return;
-      int W = chart.ClientSize.Width, Hh = chart.ClientSize.Height, L = 40, R = 12, T = 12, B = 30;
+      int W = chart.ClientSize.Width, H = chart.ClientSize.Height, L = 40, R = 12, T = 12, B = 30;
       var chans = Logic.Channels(band);
       if (chans.Length == 0 || W < 100) return;
       bool b24 = band == "2.4GHz";
@@ -217,7 +217,7 @@ namespace MibeBex {
       Func<double, float> x = c => (float)(L + (P(c) - lo) / (hi - lo) * (W - L - R));
       // -30 dBm sits at the top and -100 dBm at the bottom, a 70 dB span. -65 dBm lands halfway
       // down the plot area.
-      Func<double, float> y = db => (float)(T + (-30 - db) / 70.0 * (Hh - T - B));
+      Func<double, float> y = db => (float)(T + (-30 - db) / 70.0 * (H - T - B));
 
       using (var p = new Pen(Color.FromArgb(235, 230, 222)))
       using (var f = new Font("Yu Gothic UI", 8)) using (var s = new SolidBrush(Soft)) {
@@ -225,7 +225,7 @@ namespace MibeBex {
         // Every second label is drawn when each channel has less than 24 px, so the numbers don't
         // overlap.
         int st = (W - L - R) / Math.Max(1, chans.Length) < 24 ? 2 : 1;
-        for (int i = 0; i < chans.Length; i += st) { int c = chans[i]; var t = c.ToString(); var sz = g.MeasureString(t, f); g.DrawString(t, f, s, x(c) - sz.Width / 2, Hh - B + 6); }
+        for (int i = 0; i < chans.Length; i += st) { int c = chans[i]; var t = c.ToString(); var sz = g.MeasureString(t, f); g.DrawString(t, f, s, x(c) - sz.Width / 2, H - B + 6); }
       }
       var busy = Logic.Busy(last.Nets, band, last.Mine != null ? last.Mine.Bssid : null);
       int rec = Logic.Best(busy, band);
@@ -235,7 +235,7 @@ namespace MibeBex {
           float hw = 2;
           // The highlight spans rec ±2 channels, which is one index step on 5/6GHz. For example,
           // on 2.4GHz with rec 6, it covers channels 4 to 8.
-          g.FillRectangle(hl, x(rec - hw), T, x(rec + hw) - x(rec - hw), Hh - T - B);
+          g.FillRectangle(hl, x(rec - hw), T, x(rec + hw) - x(rec - hw), H - T - B);
         }
 
       int ci = 0;
@@ -253,13 +253,13 @@ namespace MibeBex {
         var color = n.Connected ? Amber : Palette(ci++);
         using (var path = new GraphicsPath()) {
           // Signals below -100 dBm are clamped to the baseline, so they never draw under the axis.
-          float base_ = y(-100), top = y(Math.Max(-100, n.Rssi));
+          float bottom = y(-100), top = y(Math.Max(-100, n.Rssi));
           // The slope width is a quarter of the hill, capped at 14 px, so narrow hills still get a
           // flat top.
           float xl = x(lowC), xr = x(highC), wr = Math.Min((xr - xl) / 4, 14);
-          path.AddBezier(xl, base_, xl + wr * 0.6f, top, xl + wr, top, xl + wr, top);
+          path.AddBezier(xl, bottom, xl + wr * 0.6f, top, xl + wr, top, xl + wr, top);
           path.AddLine(xl + wr, top, xr - wr, top);
-          path.AddBezier(xr - wr, top, xr - wr, top, xr - wr * 0.6f, top, xr, base_);
+          path.AddBezier(xr - wr, top, xr - wr, top, xr - wr * 0.6f, top, xr, bottom);
           using (var hill = new SolidBrush(Color.FromArgb(n.Connected ? 90 : 45, color))) g.FillPath(hill, path);
           using (var pen = new Pen(color, n.Connected ? 2.5f : 1.5f)) g.DrawPath(pen, path);
           using (var f = new Font("Yu Gothic UI", 8, n.Connected ? FontStyle.Bold : FontStyle.Regular))
