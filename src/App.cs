@@ -97,7 +97,7 @@ namespace MibeBex {
       var open = new Button { Text = "⚙ 位置情報の設定を開く", AutoSize = true, Height = 30 };
       var again = new Button { Text = "↻ もう一度", AutoSize = true, Height = 30 };
       open.Click += (o, e) => { try { System.Diagnostics.Process.Start("ms-settings:privacy-location"); } catch (Exception) { } };
-      again.Click += (o, e) => Refresh2(true);
+      again.Click += (o, e) => Rescan(true);
       nrow.Controls.AddRange(new Control[] { open, again }); denied.Controls.Add(nrow); denied.Controls.Add(no);
 
       Controls.Add(split); Controls.Add(denied); Controls.Add(wall); Controls.Add(advice); Controls.Add(head);
@@ -111,10 +111,10 @@ namespace MibeBex {
       tick = new Timer { Interval = 6000 };
       // Background refresh is skipped while minimised, hidden or measuring a room. This keeps a
       // scan from disturbing the 10 samples being taken.
-      tick.Tick += (o, e) => { if (WindowState != FormWindowState.Minimized && Visible && cur == null) Refresh2(false); };
+      tick.Tick += (o, e) => { if (WindowState != FormWindowState.Minimized && Visible && cur == null) Rescan(false); };
       mt = new Timer { Interval = 1000 };
       mt.Tick += (o, e) => MeasureTick();
-      Shown += (o, e) => { Refresh2(true); tick.Start(); };
+      Shown += (o, e) => { Rescan(true); tick.Start(); };
       FormClosed += (o, e) => Wlan.Close();
     }
 
@@ -122,7 +122,7 @@ namespace MibeBex {
     /// Re-entry guard: while a scan is in flight, timer ticks and the retry button return at once.
     /// busy is only cleared on the UI thread in the continuation, so scans never overlap.
     /// </summary>
-    public void Refresh2(bool first) {
+    public void Rescan(bool first) {
       if (busy) return; busy = true;
       var sw = System.Diagnostics.Stopwatch.StartNew();
       // 表示まで掛かった時間を測る。最初の一回は、もう一度スキャンして待たずに、直近の結果を先に出す
