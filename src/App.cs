@@ -28,7 +28,7 @@ namespace MibeBex {
     public List<Room> roomList = new List<Room>();
     Room cur;                                        // 測定中の部屋
     int sortCol = 1; bool sortDesc = true;
-    bool busy;
+    bool scanning;
     Font bold;                                       // つないでいる行の太字（一度だけ作る）
 
     [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr v);   // 文字を最初からくっきり出す
@@ -120,10 +120,10 @@ namespace MibeBex {
 
     /// <summary>
     /// Re-entry guard: while a scan is in flight, timer ticks and the retry button return at once.
-    /// busy is only cleared on the UI thread in the continuation, so scans never overlap.
+    /// scanning is only cleared on the UI thread in the continuation, so scans never overlap.
     /// </summary>
     public void Rescan(bool first) {
-      if (busy) return; busy = true;
+      if (scanning) return; scanning = true;
       var sw = System.Diagnostics.Stopwatch.StartNew();
       // 表示まで掛かった時間を測る。最初の一回は、もう一度スキャンして待たずに、直近の結果を先に出す
       System.Threading.Tasks.Task.Run(() => {
@@ -136,9 +136,9 @@ namespace MibeBex {
         System.Threading.Thread.Sleep(first ? 3500 : 2500);
         return Wlan.Read();
       }).ContinueWith(t => BeginInvoke(new Action(() => {
-        busy = false;
+        scanning = false;
         // A faulted task carries an AggregateException, and the message of the first inner
-        // exception is shown. busy is cleared before this return so the next tick can retry.
+        // exception is shown. scanning is cleared before this return so the next tick can retry.
         if (t.IsFaulted) { status.Text = "⚠ " + t.Exception.InnerException.Message; return; }
         Show(t.Result, sw);
       })));
@@ -192,8 +192,7 @@ namespace MibeBex {
     }
 
     void Bands() {
-      // This local busy is the per-channel crowding and hides the field of the same name. It is
-      // also recomputed in Draw.
+      // busy below is the per-channel crowding. It is also recomputed in Draw.
       foreach (var b in bandBar.Controls.OfType<Button>()) { bool s = (string)b.Tag == band; b.BackColor = s ? Ink : Color.White; b.ForeColor = s ? Color.White : Ink; }
       if (last == null) return;
       var busy = Logic.Busy(last.Nets, band, last.Mine != null ? last.Mine.Bssid : null);
