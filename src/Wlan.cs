@@ -64,7 +64,7 @@ namespace MibeBex
             IntPtr list;
             int r = WlanEnumInterfaces(H(), IntPtr.Zero, out list);
             if (r != 0) throw new WlanError(r);
-            var out_ = new List<Tuple<Guid, string>>();
+            var ifs = new List<Tuple<Guid, string>>();
             try
             {
                 // The list starts with the item count. The entries begin at offset 8 and are 532
@@ -76,11 +76,11 @@ namespace MibeBex
                     var g = (Guid)Marshal.PtrToStructure(p, typeof(Guid));
                     // The GUID takes the first 16 bytes of each entry, and the description string
                     // follows it.
-                    out_.Add(Tuple.Create(g, Marshal.PtrToStringUni(p + 16)));
+                    ifs.Add(Tuple.Create(g, Marshal.PtrToStringUni(p + 16)));
                 }
             }
             finally { WlanFreeMemory(list); }
-            return out_;
+            return ifs;
         }
 
         // 周りの Wi-Fi を見直すよう、すべての無線カードについて Windows に頼む。
@@ -122,7 +122,7 @@ namespace MibeBex
             // 暗号は BSS の一覧には付いていないので、名前ごとの「利用できる電波」の一覧から引く
             // （同じ名前がいくつもあるときは先に見えた方）。
             var authBy = new Dictionary<string, string>();
-            const int WLAN_AVAILABLE_NETWORK_LIST = 628;
+            const int WLAN_AVAILABLE_NETWORK_SIZE = 628;
             IntPtr plist;
             // If this list cannot be read, authBy stays empty and networks keep an empty Auth. The
             // scan still continues.
@@ -133,7 +133,7 @@ namespace MibeBex
                     int n = Marshal.ReadInt32(plist, 0);
                     for (int i = 0; i < n; i++)
                     {
-                        IntPtr e = plist + 8 + i * WLAN_AVAILABLE_NETWORK_LIST;
+                        IntPtr e = plist + 8 + i * WLAN_AVAILABLE_NETWORK_SIZE;
                         string name = Ssid(e + 512);
                         bool secured = Marshal.ReadInt32(e, 608) != 0;
                         int a = Marshal.ReadInt32(e, 612);
@@ -174,7 +174,7 @@ namespace MibeBex
                 }
             }
 
-            const int WLAN_BSS_LIST = 360;               // WLAN_BSS_ENTRY の大きさ
+            const int WLAN_BSS_ENTRY_SIZE = 360;         // WLAN_BSS_ENTRY の大きさ
             IntPtr list;
             // Any failure here ends the read with that code. Whatever was filled into Mine is
             // still returned.
@@ -187,7 +187,7 @@ namespace MibeBex
                 int n = Marshal.ReadInt32(list, 4);
                 for (int i = 0; i < n; i++)
                 {
-                    IntPtr p = list + 8 + i * WLAN_BSS_LIST;
+                    IntPtr p = list + 8 + i * WLAN_BSS_ENTRY_SIZE;
                     string name = Ssid(p);
                     var net = new Net
                     {
