@@ -272,7 +272,7 @@ namespace MibeBex
             string E(string v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
             // Invariant culture keeps the date format the same whatever the Windows regional
             // settings are.
-            sb.Append("記録した日時," + at.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "\r\n\r\n");
+            sb.Append("記録した日時," + at.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + "\r\n\r\n");
             sb.Append("名前,BSSID,強さ(dBm),強さ,帯,チャンネル,幅(MHz),規格,暗号,つないでいる\r\n");
             // BSSID, band and numbers are written unquoted. They contain no commas.
             foreach (var n in nets)
@@ -287,7 +287,7 @@ namespace MibeBex
                 foreach (var r in rl)
                     sb.Append(string.Join(",",
                         E(r.Name), Math.Round(Avg(r.Samples)), Grade((int)Math.Round(Avg(r.Samples))), Spread(r.Samples),
-                        r.Samples.Count, E(r.Ssid), r.Band, r.At.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)) + "\r\n");
+                        r.Samples.Count, E(r.Ssid), r.Band, r.At.ToString("HH:mm", CultureInfo.InvariantCulture)) + "\r\n");
             }
             return sb.ToString();
         }
